@@ -2,8 +2,10 @@
 """Stand-in for the account portal, the maker's own HTTPS server, which cannot be had here.
 
 Serves https://localhost:PORT (--port, default 8443) with a self-signed certificate for localhost,
-made on the first start as portal.crt and portal.key beside this file; --trust makes it and adds it
-to this machine's trusted certificates (update-ca-certificates, which Mono's key store follows).
+made on the first start as portal.crt and portal.key beside this file, each with a subject of its
+own, so that a trust store indexed by subject never takes it for an earlier one. --trust makes it
+and adds it to this machine's trusted certificates (update-ca-certificates, which Mono's key store
+follows).
 Accounts come from --user NAME:PASSWORD, repeatable; the rest is kept in memory:
   POST /api/sign-in {username, password} -> {token, toml}; 401 for a wrong name or password.
        The TOML gives each sign-in the next loopback address, 127.0.0.2 upwards, and the
@@ -27,7 +29,7 @@ addresses = iter(range(2, 255))
 def make_certificate():
     if not os.path.exists(CERTIFICATE):
         subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650",
-                        "-subj", "/CN=localhost", "-addext", "subjectAltName=DNS:localhost",
+                        "-subj", "/CN=localhost/OU=portal stand-in " + secrets.token_hex(4), "-addext", "subjectAltName=DNS:localhost",
                         "-keyout", KEY, "-out", CERTIFICATE], check=True, capture_output=True)
 
 
