@@ -136,8 +136,11 @@ namespace PrivateNetwork {
             core.ErrorDataReceived += (sender, line) => errors.AppendLine(line.Data);
             core.BeginErrorReadLine();
             File.WriteAllText(PidFile, core.Id.ToString());
-            for (int attempt = 0; attempt < 20 && !core.HasExited; attempt++) {
+            for (int attempt = 0; attempt < 20; attempt++) {
                 Thread.Sleep(500);
+                // Checked before asking, so that another node on the same RPC port is not taken
+                // for this one.
+                if (core.HasExited) break;
                 try {
                     Cli("node");
                     return;
