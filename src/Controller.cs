@@ -83,7 +83,7 @@ namespace PrivateNetwork
             HttpWebRequest info = (HttpWebRequest)WebRequest.Create("http://" + address + ":47989/serverinfo"); info.Proxy = null; info.AllowAutoRedirect = false; info.Timeout = 2500;
             // DTDs are prohibited and no resolver is set; network or XML errors make pairing
             // return false instead of throwing.
-            XmlDocument doc = new XmlDocument { XmlResolver = null }; try { using (WebResponse response = info.GetResponse()) using (XmlReader reader = XmlReader.Create(response.GetResponseStream(), new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit })) doc.Load(reader); } catch (WebException) { return false; } catch (XmlException) { return false; }
+            XmlDocument doc = new XmlDocument { XmlResolver = null }; try { using (WebResponse response = info.GetResponse()) using (XmlReader reader = XmlReader.Create(response.GetResponseStream(), new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit })) doc.Load(reader); } catch (WebException) { return false; } catch (IOException) { return false; } catch (XmlException) { return false; }
             XmlNode uid = doc.SelectSingleNode("/root/uniqueid");
             Guid serverId, requiredId;
             // Pairing goes on only if the server's uniqueid and the registry host_id both parse as
@@ -117,8 +117,9 @@ namespace PrivateNetwork
             // Match the exact certificate paired with that host.
             request.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => { if (certificate == null) return false; using (SHA256 sha = SHA256.Create()) return String.Equals(expected, BitConverter.ToString(sha.ComputeHash(certificate.GetRawCertData())).Replace("-", ""), StringComparison.OrdinalIgnoreCase); };
             // Success needs a "status" key whose string form is "true" in any case, so boolean
-            // true counts as well. A WebException returns false, so polling continues.
-            try { byte[] body = Encoding.UTF8.GetBytes(Json.Serialize(new { pin = pin, name = "Private Network Windows" })); request.ContentLength = body.Length; using (Stream stream = request.GetRequestStream()) stream.Write(body, 0, body.Length); using (WebResponse response = request.GetResponse()) using (StreamReader reader = new StreamReader(response.GetResponseStream())) { Dictionary<string, object> result = Json.Deserialize<Dictionary<string, object>>(reader.ReadToEnd()); return result.ContainsKey("status") && String.Equals(Convert.ToString(result["status"]), "true", StringComparison.OrdinalIgnoreCase); } } catch (WebException) { return false; }
+            // true counts as well. A WebException, a failed read, or a body that is empty or not JSON,
+            // returns false, so polling continues.
+            try { byte[] body = Encoding.UTF8.GetBytes(Json.Serialize(new { pin = pin, name = "Private Network Windows" })); request.ContentLength = body.Length; using (Stream stream = request.GetRequestStream()) stream.Write(body, 0, body.Length); using (WebResponse response = request.GetResponse()) using (StreamReader reader = new StreamReader(response.GetResponseStream())) { Dictionary<string, object> result = Json.Deserialize<Dictionary<string, object>>(reader.ReadToEnd()); return result != null && result.ContainsKey("status") && String.Equals(Convert.ToString(result["status"]), "true", StringComparison.OrdinalIgnoreCase); } } catch (WebException) { return false; } catch (IOException) { return false; } catch (ArgumentException) { return false; }
         }
         /// <summary>
         /// Starts the client without a shell or console window, with its own folder as the working

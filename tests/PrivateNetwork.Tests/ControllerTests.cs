@@ -1,6 +1,14 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace PrivateNetwork.Tests {
@@ -32,6 +40,36 @@ namespace PrivateNetwork.Tests {
             }
             finally {
                 sunshine.Kill();
+            }
+        }
+
+        [Fact]
+        public void ApprovalThatIsNotJsonIsRefused() {
+            // The pinned HTTPS port answers 200 with a page, using the portal stand-in's certificate.
+            string pfx = Path.Combine(Stubs.TempFolder(), "pin.pfx");
+            Process.Start("openssl", "pkcs12 -export -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1 -passout pass: -in \"" + Path.Combine(Stubs.Root, "portal.crt")
+                + "\" -inkey \"" + Path.Combine(Stubs.Root, "portal.key") + "\" -out \"" + pfx + "\"").WaitForExit();
+            var certificate = new X509Certificate2(pfx, "");
+            var listener = new TcpListener(IPAddress.Parse(Address), 47990);
+            listener.Start();
+            Task.Run(() => {
+                using (TcpClient client = listener.AcceptTcpClient())
+                using (var tls = new SslStream(client.GetStream())) {
+                    tls.AuthenticateAsServer(certificate);
+                    var request = new StringBuilder();
+                    var buffer = new byte[4096];
+                    while (!request.ToString().Contains("}")) request.Append(Encoding.UTF8.GetString(buffer, 0, tls.Read(buffer, 0, buffer.Length)));
+                    byte[] page = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 13\r\nConnection: close\r\n\r\n<html></html>");
+                    tls.Write(page, 0, page.Length);
+                }
+            });
+            try {
+                string hash = BitConverter.ToString(SHA256.Create().ComputeHash(certificate.GetRawCertData())).Replace("-", "");
+                Assert.False((bool)typeof(Controller).GetMethod("Approve", BindingFlags.NonPublic | BindingFlags.Static)
+                    .Invoke(null, new object[] { Address, hash, "alice", "secret", "1234" }));
+            }
+            finally {
+                listener.Stop();
             }
         }
 
