@@ -30,6 +30,7 @@ namespace PrivateNetwork
         private readonly Button routes;
         private readonly Button update;
         private readonly Button restore;
+        private readonly Button connectPc;
 
         /// <summary>
         /// In controller mode the title marks the window as the controlling side; otherwise it is
@@ -82,7 +83,7 @@ namespace PrivateNetwork
             {
                 syncSunshine.Checked = false;
                 syncSunshine.Visible = false;
-                var connectPc = new Button { Text = "连接电脑", AutoSize = true };
+                connectPc = new Button { Text = "连接电脑", AutoSize = true };
                 connectPc.Click += async delegate { await Perform(delegate { return Controller.Open(this, mesh, pinned); }); };
                 actions.Controls.Add(connectPc);
             }
@@ -215,7 +216,7 @@ namespace PrivateNetwork
         private async Task Perform(Func<Task> action)
         {
             status.Text = "正在处理…";
-            foreach (Control control in new Control[] { tabs, connect, disconnect, routes, update, restore }) control.Enabled = false;
+            foreach (Control control in new Control[] { tabs, connect, disconnect, routes, update, restore, connectPc }) if (control != null) control.Enabled = false;
             string error = null;
             try { await action(); }
             catch (Exception exception) { error = exception.Message; }
@@ -223,7 +224,7 @@ namespace PrivateNetwork
             {
                 // ShowStatus runs after re-enabling because it turns disconnect and routes back
                 // off when there is no profile or no connection.
-                foreach (Control control in new Control[] { tabs, connect, disconnect, routes, update, restore }) control.Enabled = true;
+                foreach (Control control in new Control[] { tabs, connect, disconnect, routes, update, restore, connectPc }) if (control != null) control.Enabled = true;
                 ShowStatus(error);
             }
         }
