@@ -58,7 +58,8 @@ namespace PrivateNetwork.Tests {
                     tls.AuthenticateAsServer(certificate);
                     var request = new StringBuilder();
                     var buffer = new byte[4096];
-                    while (!request.ToString().Contains("}")) request.Append(Encoding.UTF8.GetString(buffer, 0, tls.Read(buffer, 0, buffer.Length)));
+                    int read;
+                    while (!request.ToString().Contains("}") && (read = tls.Read(buffer, 0, buffer.Length)) > 0) request.Append(Encoding.UTF8.GetString(buffer, 0, read));
                     byte[] page = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 13\r\nConnection: close\r\n\r\n<html></html>");
                     tls.Write(page, 0, page.Length);
                 }
