@@ -28,13 +28,13 @@ namespace PrivateNetwork {
                 if (args.Contains("--verify-connect") && args.Length >= 2) {
                     // The last argument names a file that must hold exactly three lines: origin,
                     // username and password.
-                    var c = File.ReadAllLines(args[args.Length - 1]);
-                    if (c.Length != 3) throw new InvalidOperationException("Expected HTTPS origin, username and password.");
-                    var profile = mesh.SignIn(c[0], c[1], c[2]).GetAwaiter().GetResult();
+                    var credentials = File.ReadAllLines(args[args.Length - 1]);
+                    if (credentials.Length != 3) throw new InvalidOperationException("Expected HTTPS origin, username and password.");
+                    var profile = mesh.SignIn(credentials[0], credentials[1], credentials[2]).GetAwaiter().GetResult();
                     mesh.Connect(profile);
                     if (args.Contains("--verify-bind")) {
                         // Binding reuses the password from the third line.
-                        mesh.BindSunshine(profile, c[2]).GetAwaiter().GetResult();
+                        mesh.BindSunshine(profile, credentials[2]).GetAwaiter().GetResult();
                     }
                     return 0;
                 }
