@@ -111,7 +111,7 @@ namespace PrivateNetwork
         static bool Approve(string address, string expected, string user, string password, string pin)
         {
             // Short timeouts keep each poll to about 1.8 seconds.
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://" + address + ":47990/api/pin"); request.Proxy = null; request.AllowAutoRedirect = false; request.Timeout = 1800; request.ReadWriteTimeout = 1800; request.Method = "POST"; request.AllowAutoRedirect = false; request.ContentType = "application/json";
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://" + address + ":47990/api/pin"); request.Proxy = null; request.AllowAutoRedirect = false; request.Timeout = 1800; request.ReadWriteTimeout = 1800; request.Method = "POST"; request.ContentType = "application/json";
             // Basic authentication uses the mesh profile username and the password given to Open.
             request.Headers[HttpRequestHeader.Authorization] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":" + password));
             // Match the exact certificate paired with that host.
