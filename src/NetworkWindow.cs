@@ -78,13 +78,13 @@ namespace PrivateNetwork
             // Set only after a portal sign-in succeeds in controller mode, so the connect-PC
             // button gets null until then. The lambda captures it, so the button sees the value
             // the connect handler writes later.
-            string pinned = null;
+            string signInPassword = null;
             if (controller)
             {
                 syncSunshine.Checked = false;
                 syncSunshine.Visible = false;
                 connectPc = new Button { Text = "连接电脑", AutoSize = true };
-                connectPc.Click += async delegate { await Perform(delegate { return Controller.Open(this, mesh, pinned); }); };
+                connectPc.Click += async delegate { await Perform(delegate { return Controller.Open(this, mesh, signInPassword); }); };
                 actions.Controls.Add(connectPc);
             }
             root.Controls.Add(tabs);
@@ -104,7 +104,7 @@ namespace PrivateNetwork
                     if (tabs.SelectedIndex == 0)
                     {
                         selected = await mesh.SignIn(server.Text, username.Text, password.Text);
-                        if (controller) pinned = password.Text;
+                        if (controller) signInPassword = password.Text;
                         if (syncSunshine.Checked) sunshinePassword = password.Text;
                         // Only reached when SignIn returns, so after a failed sign-in the typed
                         // password stays in the box for a retry.
