@@ -193,7 +193,7 @@ namespace PrivateNetwork
                     }
                 });
             };
-            update.Click += async delegate { await Perform(delegate { return WindowsUpdate.CheckAndInstall(this, mesh); }); };
+            update.Click += async delegate { await Perform(delegate { return WindowsUpdate.OpenReleasePage(this, mesh); }); };
             // Unchecking the box after a restore means the next sign-in passes no password to
             // BindSunshine.
             restore.Click += async delegate { await Perform(async delegate { await mesh.RestoreSunshine(mesh.ReadProfile()); syncSunshine.Checked = false; }); };

@@ -14,7 +14,7 @@ namespace PrivateNetwork {
         /// Both arguments are unused; the returned task is already completed, so an awaiting caller
         /// resumes at once.
         /// </summary>
-        internal static Task CheckAndInstall(Form window, MeshCore mesh) {
+        internal static Task OpenReleasePage(Form window, MeshCore mesh) {
             Process.Start(new ProcessStartInfo("https://downloads.example/private-network-public/releases") { UseShellExecute = true });
             return Task.FromResult(0);
         }
